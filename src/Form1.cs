@@ -325,7 +325,10 @@ public class Form1 : Forms.Form
 			if (nmaze.iout.Y > 56 - SWITCH_SPD & nmaze.iout.Y < 56 + SWITCH_SPD &
 				nmaze.iout.X > 136 - SWITCH_SPD & nmaze.iout.X < 136 + SWITCH_SPD)
 			{
+				// The pictures swap, so the next turn draws its slice into the old one's bitmap.
+				Drawing.Bitmap old = imaze.bmp;
 				imaze.bmp = nmaze.bmp;
+				nmaze.bmp = old;
 				imaze.iout = new Drawing.Rectangle(136, 56, 366, 366);
 				me.iout = CharaRec(place, false);
 				if (turn < 2 | turn == 4) TurnLeft(dis_left);
