@@ -96,6 +96,14 @@ public abstract class GameTest : IDisposable
 		TickUntil(() => State == 0);
 	}
 
+	/// <summary>Closes every wall of the maze, so a test opens only the passages it needs.</summary>
+	protected bool[] CloseAllWalls()
+	{
+		bool[] wall = Get<bool[]>("wall");
+		for (int i = 0; i < wall.Length; i++) wall[i] = true;
+		return wall;
+	}
+
 	/// <summary>Opens a passage along the left-right axis and puts the goal behind it.</summary>
 	protected Keys GoalNextDoor()
 	{

@@ -110,8 +110,7 @@ public class JobTests : GameTest
 		Start(0);
 		Play();
 		// Only the two steps down from (1,1,0,1) are open; axis 2 is the up-down one.
-		bool[] wall = Get<bool[]>("wall");
-		for (int i = 0; i < wall.Length; i++) wall[i] = true;
+		bool[] wall = CloseAllWalls();
 		int from = (int)Call("Point", 1, 1, 0, 1);
 		wall[from * 4 + 2] = wall[(from + 3) * 4 + 2] = false;
 		Set("place", from);
@@ -169,8 +168,7 @@ public class JobTests : GameTest
 		// With axes 0 and 2 shown, only the passages along axes 1 and 3 count.
 		Press(Keys.C);
 		TickUntil(() => State == 0);
-		bool[] wall = Get<bool[]>("wall");
-		for (int i = 0; i < wall.Length; i++) wall[i] = true;
+		bool[] wall = CloseAllWalls();
 		int center = (int)Call("Point", 1, 1, 1, 1);
 		wall[center * 4 + 1] = wall[(center - 1) * 4 + 3] = false;
 		wall[center * 4 + 0] = wall[center * 4 + 2] = false;
