@@ -211,7 +211,9 @@ public class Music{
 	private static bool Playing;
 	
 	public static void Play(string file){
-		// If the open fails, Playing stays false so Replay does nothing.
+		// The alias is closed first, so another track can open under it. If the open fails, Playing
+		// stays false so Replay does nothing.
+		mciSendString("close music", null, 0, IntPtr.Zero);
 		if(mciSendString("open \"dat/" + file + "\" alias music",null, 0, IntPtr.Zero) != 0)return;
 		mciSendString("play music", null, 0, IntPtr.Zero);
 		Playing = true;

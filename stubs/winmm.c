@@ -1,13 +1,15 @@
 /* Stand-in for Windows' MCI sound device (winmm.dll mciSendString), built as libwinmm.so so that
    Mono finds it beside 4maze.exe. It outputs no sound: it only keeps the time of the last play and
    reports "playing" for as long as the opened WAV file lasts, then "stopped". It handles only the
-   commands that Music sends: open "<path>" alias music, play music [from 0], status music mode. */
+   commands that Music sends: open "<path>" alias music, close music, play music [from 0], status
+   music mode. As on Windows, an open fails while the alias is in use, until it is closed. */
 #include <stdio.h>
 #include <string.h>
 #include <time.h>
 
 static double length = 0; /* seconds of sound in the opened file */
 static double started = -1; /* time of the last play, -1 before any */
+static int opened = 0; /* whether the alias "music" is in use */
 
 static double now(void)
 {
@@ -43,6 +45,7 @@ static int open_wav(const char *path)
 	}
 	fclose(f);
 	started = -1;
+	opened = 1;
 	return 0;
 }
 
@@ -50,7 +53,12 @@ int mciSendString(const char *command, char *buffer, int size, void *hwnd)
 {
 	char path[1024];
 	(void)hwnd;
-	if (sscanf(command, "open \"%1023[^\"]\" alias music", path) == 1) return open_wav(path);
+	if (sscanf(command, "open \"%1023[^\"]\" alias music", path) == 1) return opened ? 289 : open_wav(path);
+	if (strcmp(command, "close music") == 0)
+	{
+		opened = 0;
+		return 0;
+	}
 	if (strncmp(command, "play music", 10) == 0)
 	{
 		started = now();

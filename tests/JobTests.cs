@@ -31,6 +31,18 @@ public class JobTests : GameTest
 		TickUntil(() => State == 101);
 		Assert.Equal(0, Get<BlackCurtain>("curtain").alpha);
 		Assert.True((bool)playing.GetValue(null));
+
+		// Another track takes the place of the open one: the short goal sound ends long before the
+		// title music would.
+		MethodInfo mci = typeof(Music).GetMethod("mciSendString", BindingFlags.NonPublic | BindingFlags.Static);
+		var mode = new StringBuilder(255);
+		Music.Play("goal.wav");
+		System.Threading.Thread.Sleep(300);
+		mci.Invoke(null, new object[] { "status music mode", mode, 255, System.IntPtr.Zero });
+		Assert.Equal("stopped", mode.ToString());
+		Music.Play("kokusei_musmus.wav");
+		mci.Invoke(null, new object[] { "status music mode", mode, 255, System.IntPtr.Zero });
+		Assert.Equal("playing", mode.ToString());
 	}
 
 	[Fact]
