@@ -329,7 +329,7 @@ public class Form1 : Forms.Form
 				Drawing.Bitmap old = imaze.bmp;
 				imaze.bmp = nmaze.bmp;
 				nmaze.bmp = old;
-				imaze.iout = new Drawing.Rectangle(136, 56, 366, 366);
+				imaze.iout = new Drawing.Rectangle(136, 56, imaze.bmp.Width, imaze.bmp.Height);
 				me.iout = CharaRec(place, false);
 				if (turn < 2 | turn == 4) TurnLeft(dis_left);
 				if (turn >= 2 | turn == 4) TurnUp(dis_up);
@@ -498,9 +498,13 @@ public class Form1 : Forms.Form
 			// position are ready.
 			if (!maze_making) { cnt = 0;	gamestate = 4; }
 		}
-		if (gamestate < 50 & cnt % 4 == 0)
+		// Not while the worker task draws from rnd (a maze built behind gamestate 10).
+		if (gamestate < 50 & cnt % 4 == 0 & !maze_making)
+		{
+			if (guide_rec != null) guide_rec.Dispose();
 			guide_rec = new Drawing.SolidBrush(Drawing.Color.FromArgb(
 				rnd.Next(50) + 50, 255, 255, 255));
+		}
 		cnt++;
 		this.Invalidate();
 		timer.Start();
@@ -801,8 +805,8 @@ public class Form1 : Forms.Form
 		int total18 = size * size * size * size;
 		int x, y, z, p, pp;
 		wall = new bool[total18 * 4];
-		// For size 5, rsize is 72 and the bitmap side is 72*5+6 = 366, which matches the 366-pixel
-		// home rectangle.
+		// For size 5, rsize is 72 and the bitmap side is 72*5+6 = 366; the maze is shown at that
+		// size.
 		rsize = 360 / size;
 		int d18 = rsize * size + 6;
 		imaze.bmp = new Drawing.Bitmap(d18, d18);

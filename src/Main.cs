@@ -153,6 +153,7 @@ class BlackCurtain{
 	
 	public void Set(int a){
 		alpha = a;
+		brush.Dispose();
 		brush = new SolidBrush(Color.FromArgb(alpha, color.R, color.G, color.B));
 	}
 	
@@ -161,6 +162,7 @@ class BlackCurtain{
 		// Alpha is clamped to 0..255, the range Color.FromArgb accepts.
 		if(alpha > 255)alpha = 255;
 		if(alpha < 0)alpha = 0;
+		brush.Dispose();
 		brush = new SolidBrush(Color.FromArgb(alpha, color.R, color.G, color.B));
 	}
 	
