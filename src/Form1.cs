@@ -579,16 +579,16 @@ public class Form1 : Forms.Form
 	/// </summary>
 	int Road(int p)
 	{
-		int protoroad = 0;
+		int roads = 0;
 		for (int i = 0; i < 4; i++)
 		{
 			if (dis_left != i & dis_up != i)
 			{
-				if (!IsWall(p, i, -1)) protoroad++;
-				if (!IsWall(p, i, 1)) protoroad++;
+				if (!IsWall(p, i, -1)) roads++;
+				if (!IsWall(p, i, 1)) roads++;
 			}
 		}
-		return protoroad;
+		return roads;
 	}
 
 	/// <summary>
@@ -642,10 +642,10 @@ public class Form1 : Forms.Form
 	bool OutputStory()
 	{
 		System.Text.Encoding enc = System.Text.Encoding.GetEncoding("Shift_JIS");
-		System.IO.StreamWriter sr =
+		System.IO.StreamWriter sw =
 			new System.IO.StreamWriter("story" + story + ".txt", true, enc);
-		sr.WriteLine(scenario[story - 1]);
-		sr.Close();
+		sw.WriteLine(scenario[story - 1]);
+		sw.Close();
 		splayerB.Stop(); 
 		bool b = false;
 		string s = "story" + story + ".txtを出力しました。\n" +
@@ -802,21 +802,21 @@ public class Form1 : Forms.Form
 		if (story == 1) size = 4;
 		if (story == 2) size = 5;
 		if (story == 3) size = 7;
-		int total18 = size * size * size * size;
+		int cells = size * size * size * size;
 		int x, y, z, p, pp;
-		wall = new bool[total18 * 4];
+		wall = new bool[cells * 4];
 		// For size 5, rsize is 72 and the bitmap side is 72*5+6 = 366; the maze is shown at that
 		// size.
 		rsize = 360 / size;
-		int d18 = rsize * size + 6;
-		imaze.bmp = new Drawing.Bitmap(d18, d18);
-		imaze.iin = new Drawing.Rectangle(0, 0, d18, d18);
-		nmaze.bmp = new Drawing.Bitmap(d18, d18);
-		nmaze.iin = new Drawing.Rectangle(0, 0, d18, d18);
+		int d = rsize * size + 6;
+		imaze.bmp = new Drawing.Bitmap(d, d);
+		imaze.iin = new Drawing.Rectangle(0, 0, d, d);
+		nmaze.bmp = new Drawing.Bitmap(d, d);
+		nmaze.iin = new Drawing.Rectangle(0, 0, d, d);
 		blank2 = (int)((rsize - 2) * BLANK);
 		pic = (rsize - blank2 * 2 - 2) / 16;
 
-		for (x = 0; x < total18; x++)
+		for (x = 0; x < cells; x++)
 		{
 			for (y = 0; y < 4; y++)
 			{
@@ -832,27 +832,27 @@ public class Form1 : Forms.Form
 		// unreached cells: a wall is added when met from one side and removed when its other cell
 		// is reached too. When a region runs out, one random wall in qa is opened and the flood
 		// goes on into the new cell, so in the end every cell is connected.
-		bool[] qc = new bool[total18];
+		bool[] qc = new bool[cells];
 		var qa = new System.Collections.Generic.List<int>();
 		var qd = new System.Collections.Generic.List<int>();
 
-		d18 = rnd.Next(total18);
-		qd.Add(d18); qc[d18] = true;
+		d = rnd.Next(cells);
+		qd.Add(d); qc[d] = true;
 		wait = 1;
 		while (true)
 		{
-			d18 = qd[0]; p = 1;
+			d = qd[0]; p = 1;
 			// p is the index stride of axis x: 1 for axis 3, up to size^3 for axis 0.
 			for (x = 3; x >= 0; x--)
 			{
-				int sx = GetPoint(d18, x);
+				int sx = GetPoint(d, x);
 				bool b1 = sx == 0, b2 = sx == size - 1;
 				for (y = -1; y < 2; y += 2)
 				{
 					if (b1 & y == -1 | b2 & y == 1) continue;
-					z = d18 + p * y;
+					z = d + p * y;
 					if (y == -1) pp = z * 4 + x;
-					else pp = d18 * 4 + x;
+					else pp = d * 4 + x;
 					if (wall[pp])
 					{
 						if (qc[z]) qa.Remove(pp);
@@ -871,21 +871,21 @@ public class Form1 : Forms.Form
 			if (qd.Count == 0)
 			{
 				if (qa.Count == 0) break;
-				d18 = rnd.Next(qa.Count);
-				p = qa[d18]; qa.RemoveAt(d18); wall[p] = false;
+				d = rnd.Next(qa.Count);
+				p = qa[d]; qa.RemoveAt(d); wall[p] = false;
 				// The opened wall is stored on its lower cell p/4; whichever of its two cells is
 				// still unreached is entered next.
-				if (!qc[p / 4]) d18 = p / 4; else d18 = AddPoint(p / 4, p % 4, 1);
-				qd.Add(d18); qc[d18] = true;
+				if (!qc[p / 4]) d = p / 4; else d = AddPoint(p / 4, p % 4, 1);
+				qd.Add(d); qc[d] = true;
 				wait++;
 			}
 		}
 
 		// qd is empty when the loop above ends and is reused here as a breadth-first queue of
 		// distances from the start.
-		place = rnd.Next(total18);
+		place = rnd.Next(cells);
 		int dd = 0;
-		int[] len = new int[total18];
+		int[] len = new int[cells];
 		for (x = 0; x < len.Length; x++) len[x] = -1;
 		qd.Add(place); len[place] = 0;
 		for (p = 0; p < qd.Count; )
@@ -917,7 +917,7 @@ public class Form1 : Forms.Form
 			else p++;
 		goal = qd[rnd.Next(qd.Count)];
 
-		mark = new int[total18];
+		mark = new int[cells];
 		for (int p2 = 0; p2 < mark.Length; p2++) mark[p2] = 0;
 
 		marker.iout.Width = rsize - blank2 * 4; marker.iout.Height = rsize - blank2 * 4;
