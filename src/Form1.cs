@@ -70,8 +70,7 @@ public class Form1 : Forms.Form
 		// The fixed seed must stay as it is: each byte after the 8-byte header is offset by this
 		// exact random sequence when read.
 		rnd = new Random(19871130);
-		byte[] b = 
-				System.IO.File.ReadAllBytes("dat" + "/" + "data.dat");
+		byte[] b = System.IO.File.ReadAllBytes("dat/data.dat");
 		// The first 8 bytes are four 16-bit big-endian lengths of the scenario texts that follow,
 		// so they are left as they are.
 		for (int n = 8; n < b.Length; n++)
@@ -121,8 +120,7 @@ public class Form1 : Forms.Form
 		key[9] = new Key(Forms.Keys.Enter);
 		key[10] = new Key(Forms.Keys.ShiftKey);
 
-		Drawing.Bitmap bo = new Drawing.Bitmap(
-			"dat" + "/" + "board" + ".png");
+		Drawing.Bitmap bo = new Drawing.Bitmap("dat/board.png");
 		for (i = 0; i < 4; i++)
 		{
 			 board[i] = new Image();
@@ -300,10 +298,10 @@ public class Form1 : Forms.Form
 					else
 					{
 						splayerA = new System.Media.SoundPlayer(
-							"dat" + "/" + "goal.wav");
+							"dat/goal.wav");
 						splayerA.Play();
 						splayerB = new System.Media.SoundPlayer(
-							"dat" + "/" + "open.wav");
+							"dat/open.wav");
 						splayerB.Load();
 						moon.iout = CharaRec(goal, false);
 						kira_end.iout = CharaRec(place, false);
@@ -364,7 +362,7 @@ public class Form1 : Forms.Form
 					else
 					{
 						splayerA = new System.Media.SoundPlayer(
-							"dat" + "/" + "open.wav");
+							"dat/open.wav");
 						splayerA.Load();
 						splayerB.Play();
 						gamestate = 50;
@@ -397,10 +395,10 @@ public class Form1 : Forms.Form
 				if (endmenu.index == 0)
 				{
 					splayerA = new System.Media.SoundPlayer(
-						"dat" + "/" + "turn.wav");
+						"dat/turn.wav");
 					splayerA.Load();
 					splayerB = new System.Media.SoundPlayer(
-						"dat" + "/" + "walk.wav");
+						"dat/walk.wav");
 					splayerB.Load();
 					CallMakeMaze();
 					gamestate = 110;
@@ -476,10 +474,10 @@ public class Form1 : Forms.Form
 				{
 					bg = new Image("bg");
 					splayerA = new System.Media.SoundPlayer(
-						"dat" + "/" + "turn.wav");
+						"dat/turn.wav");
 					splayerA.Load();
 					splayerB = new System.Media.SoundPlayer(
-						"dat" + "/" + "walk.wav");
+						"dat/walk.wav");
 					splayerB.Load();
 					CallMakeMaze();
 					gamestate = 110;
@@ -514,10 +512,10 @@ public class Form1 : Forms.Form
 	{
 		bg = new Image("title");
 		splayerA = new System.Media.SoundPlayer(
-			"dat" + "/" + "open.wav");
+			"dat/open.wav");
 		splayerA.Load();
 		splayerB = new System.Media.SoundPlayer(
-			"dat" + "/" + "start.wav");
+			"dat/start.wav");
 		splayerB.Load();
 		curtain.Set(255);
 	}
