@@ -555,8 +555,7 @@ public class Form1 : Forms.Form
 	{
 		int p = SetPoint(place, dis_left, xx);
 		p = SetPoint(p, dis_up, yy);
-		bool b = wall[p * 4 + dd];
-		return b;
+		return wall[p * 4 + dd];
 	}
 	/// <summary>
 	/// wall[p*4+d] is the wall on the + side of cell p along axis d, so the - side is read from the
@@ -568,8 +567,7 @@ public class Form1 : Forms.Form
 		if (GetPoint(p, dir) + dd < 0) return true;
 		int pp = p;
 		if (dd == -1) pp = AddPoint(pp, dir, -1);
-		bool b = wall[pp * 4 + dir];
-		return b;
+		return wall[pp * 4 + dir];
 	}
 	/// <summary>
 	/// Counts open passages along the two hidden axes (0 to 4); it selects the road icon column
