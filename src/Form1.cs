@@ -105,7 +105,7 @@ public class Form1 : Forms.Form
 		SetStyle(Forms.ControlStyles.UserPaint, true);
 		SetStyle(Forms.ControlStyles.AllPaintingInWmPaint, true);
 		components = new System.ComponentModel.Container();
-		timer = new System.Windows.Forms.Timer(components);
+		timer = new Forms.Timer(components);
 		timer.Interval = 30;
 		timer.Tick += new EventHandler(Tick);
 		key[0] = new Key(Forms.Keys.Left);
@@ -284,7 +284,7 @@ public class Form1 : Forms.Form
 				{
 					if (story < 3)
 					{
-						for (int i = 0; i < 11; i++)
+						for (int i = 0; i < key.Length; i++)
 							if (key[i].state > 0) key[i].state = 3;
 						story++; cnt = 0;
 						if (OutputStory()) { CallMakeMaze(); gamestate = 10; }
@@ -681,18 +681,18 @@ public class Form1 : Forms.Form
 		}
 		else if (gamestate < 50)
 		{
-			g.FillRectangle(Drawing.Brushes.Black, 0, 0, 640, 480);
+			g.FillRectangle(Drawing.Brushes.Black, rect_bg);
 		}
 		else if (gamestate < 100)
 		{
-			g.FillRectangle(Drawing.Brushes.Black, 0, 0, 640, 480);
+			g.FillRectangle(Drawing.Brushes.Black, rect_bg);
 			moon.Draw(g);
 			me.Draw(g);
 			endmenu.Draw(g);
 		}
 		else if (gamestate < 110)
 		{
-			g.FillRectangle(title_brush, 0, 0, 640, 480);
+			g.FillRectangle(title_brush, rect_bg);
 			kira_title.Draw(g, cnt);
 			bg.Draw(g);
 			title_effect.Draw(g);
@@ -712,7 +712,7 @@ public class Form1 : Forms.Form
 		}
 		else
 		{
-			g.FillRectangle(Drawing.Brushes.Black, 0, 0, 640, 480);
+			g.FillRectangle(Drawing.Brushes.Black, rect_bg);
 			wnum.Draw(g);
 			per.Draw(g);
 			loading.Draw(g);
