@@ -1,11 +1,7 @@
-using System; //Console, Random
-using System.IO; //File
-using System.Text; //Encoding
-using System.Collections.Generic; //List
-using System.Diagnostics; //Stopwatch
-using System.Windows.Forms; //Application, Form
-using System.Drawing; //Pen, Color, Bitmap, Graphics, Rectangle, GraphicsUnit
-using System.Media; //SoundPlayer
+using System; //Random, IntPtr
+using System.Text; //StringBuilder
+using System.Windows.Forms; //Keys
+using System.Drawing; //Color, SolidBrush, Bitmap, Graphics, Rectangle, GraphicsUnit
 
 
 namespace Game{
@@ -208,7 +204,7 @@ class Kira:Image{
 }
 public class Music{
 	[System.Runtime.InteropServices.DllImport("winmm.dll")]
-	private static extern int mciSendString(string command, System.Text.StringBuilder buffer, int bufferSize, IntPtr hwndCallback);
+	private static extern int mciSendString(string command, StringBuilder buffer, int bufferSize, IntPtr hwndCallback);
 	
 	private static bool Playing;
 	
@@ -223,7 +219,7 @@ public class Music{
 	
 	public static void Replay(){
         	if(Playing){
-			var status = new System.Text.StringBuilder(255);
+			var status = new StringBuilder(255);
 			mciSendString("status music mode", status, 255, IntPtr.Zero);
 			// Restarts from the start once playback reaches the end, giving looping music when
 			// Replay is called repeatedly.
