@@ -123,8 +123,8 @@ public class Form1 : Forms.Form
 		Drawing.Bitmap bo = new Drawing.Bitmap("dat/board.png");
 		for (i = 0; i < 4; i++)
 		{
-			 board[i] = new Image();
-			 board[i].bmp = bo;
+			board[i] = new Image();
+			board[i].bmp = bo;
 		}
 		board[0].iout = new Drawing.Rectangle(10, 216, 120, 48);
 		board[1].iout = new Drawing.Rectangle(505, 216, 120, 48);
@@ -494,7 +494,7 @@ public class Form1 : Forms.Form
 			if (size > 0) wnum.Set(wait * 100 / (size * size * size * size));
 			// maze_making is cleared on the worker thread once the maze, bitmaps and player
 			// position are ready.
-			if (!maze_making) { cnt = 0;	gamestate = 4; }
+			if (!maze_making) { cnt = 0; gamestate = 4; }
 		}
 		// Not while the worker task draws from rnd (a maze built behind gamestate 10).
 		if (gamestate < 50 & cnt % 4 == 0 & !maze_making)

@@ -60,7 +60,7 @@ class Menu:Image{
 		// The 32 px tall cursor is centred on the first row, 20 px in from the left.
 		csr.iout = new Rectangle(rec.X + 20, rec.Y + height / 2 - 16, 16, 32);
 		length = l;
-   	}
+	}
 	
 	public void Init(){
 		// Moves the cursor back up by the rows it went down, so it returns to the top row before
@@ -218,7 +218,7 @@ public class Music{
 	}
 	
 	public static void Replay(){
-        	if(Playing){
+		if(Playing){
 			var status = new StringBuilder(255);
 			mciSendString("status music mode", status, 255, IntPtr.Zero);
 			// Restarts from the start once playback reaches the end, giving looping music when
