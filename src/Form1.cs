@@ -767,8 +767,7 @@ public class Form1 : Forms.Form
 			// For rsize 72, blank2 is 10: the icon sits 9 pixels in and is 60 pixels wide.
 			int d = blank2 / 2 + 4;
 			rr -= blank2 + 2;
-			Drawing.Rectangle rec = new Drawing.Rectangle(x + d, y + d, rr,
-				rr);
+			Drawing.Rectangle rec = new Drawing.Rectangle(x + d, y + d, rr, rr);
 			g.DrawImage(road.bmp, rec, new Drawing.Rectangle(rd * 8 - 8, 0, 7, 8),
 				Drawing.GraphicsUnit.Pixel);
 		}
@@ -782,8 +781,7 @@ public class Form1 : Forms.Form
 	void CallMakeMaze()
 	{
 		maze_making = true;
-		task = System.Threading.Tasks.Task.Factory.StartNew(
-			MakeMaze);
+		task = System.Threading.Tasks.Task.Factory.StartNew(MakeMaze);
 	}
 	/// <summary>
 	/// Runs on a worker task; the UI thread only polls maze_making, wait and size until maze_making
